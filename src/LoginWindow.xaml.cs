@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using SolraFen.Licensing;
 
 namespace SolraFen
 {
@@ -266,7 +267,7 @@ namespace SolraFen
             {
                 if (!_wvReady)
                 {
-                    var env = await CoreWebView2Environment.CreateAsync(null, null, null);
+                    var env = await CoreWebView2Environment.CreateAsync(null, WebView2DataDir, null);
                     await wv.EnsureCoreWebView2Async(env);
 
                     // 登录页的权限请求一律允许

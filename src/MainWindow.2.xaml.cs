@@ -18,15 +18,14 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using PdpsShared;
 
 namespace SolraFen
 {
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Needs both the server and the machine code. Network or parse errors are swallowed and
-        /// leave the UI unchanged.
+        /// Needs both the server and the machine code. A failed device lookup shows the service as
+        /// unavailable and registers a retry.
         /// </summary>
         private async Task RefreshAccountStateAsync()
         {
@@ -56,7 +55,7 @@ namespace SolraFen
                 _accountSubText = DescribeAccountSub(pl);
                 ApplyBoundState(bound);
             }
-            catch { /* ignore */ }
+            catch (Exception ex) { ShowLoginUnavailable(ex.Message); }
         }
 
         private void ApplyBoundState(string nickname)
@@ -373,6 +372,13 @@ namespace SolraFen
                 };
                 File.WriteAllText(WxSessionPath, JsonSerializer.Serialize(obj));
             }
+            catch { }
+        }
+
+        /// <summary>删除本地登录会话文件（内存中的会话字段由调用方清空）。</summary>
+        private static void ClearWxSession()
+        {
+            try { if (File.Exists(WxSessionPath)) File.Delete(WxSessionPath); }
             catch { }
         }
 

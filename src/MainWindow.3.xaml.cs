@@ -445,7 +445,7 @@ public partial class MainWindow : Window
     /// A null color resets the text and the dot to their fixed idle colors instead of leaving the
     /// previous ones.
     /// </summary>
-    private void UpdateStatus(string text, Color? color)
+    private void UpdateStatus(string text, Color? color = null)
     {
         Dispatcher.Invoke(() =>
         {
@@ -880,5 +880,114 @@ public partial class MainWindow : Window
             return !String.IsNullOrEmpty(v) && v != "0";
         }
         catch { return false; }
+    }
+
+    /// <summary>用内置公钥验证清单签名：RSA-SHA256（PKCS#1 v1.5），签名为 base64。失败时 message 给出原因。</summary>
+    private static bool VerifyManifestSignature(string manifestText, string sig, out string message)
+    {
+        try
+        {
+            using var rsa = RSA.Create();
+            rsa.FromXmlString(EmbeddedUpdatePublicKeyXml);
+            bool ok = rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(manifestText), Convert.FromBase64String(sig),
+                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            message = ok ? "" : "签名与清单内容不符";
+            return ok;
+        }
+        catch (Exception ex)
+        {
+            message = ex.Message;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// 检查更新：拉清单 → 与已部署版本比较 → 下载到 UpdateDir/&lt;版本&gt; 并逐个校验 SHA256 → 记为待部署
+    /// （下次「开始部署」从该目录取文件）。返回 true 有新版本待部署，false 已是最新，null 不可用或失败。
+    /// silent 时只写日志，不弹窗。
+    /// </summary>
+    private async Task<bool?> CheckAndDownloadUpdateAsync(bool silent)
+    {
+        try
+        {
+            var manifest = await FetchManifestAsync(silent);
+            if (manifest == null) return null;
+            var current = GetDeployedVersion();
+            if (!IsNewerVersion(manifest.Version, current))
+            {
+                LogGray($"  当前已是最新版本 v{current}");
+                if (!silent)
+                    MessageBox.Show($"当前已是最新版本（v{current}）。", "检查更新", MessageBoxButton.OK, MessageBoxImage.Information);
+                return false;
+            }
+
+            LogLine($"  发现新版本 v{manifest.Version}，正在下载...", "#00D4CC");
+            var dir = Path.Combine(UpdateDir, manifest.Version);
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+            foreach (var f in manifest.Files ?? new List<UpdateFile>())
+            {
+                var path = Path.Combine(dir, f.Name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllBytes(path, await http.GetByteArrayAsync(f.Url));
+                if (!string.Equals(ComputeSha256(path), f.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"{f.Name} 的 SHA256 校验不通过，已拒绝本次更新");
+                LogOk("已下载: " + f.Name);
+            }
+
+            _pendingUpdateDir = dir;
+            _pendingUpdateVersion = manifest.Version;
+            UpdateStatus($"新版本 v{manifest.Version} 已下载，点「开始部署」安装");
+            if (!silent)
+                MessageBox.Show($"新版本 v{manifest.Version}（{manifest.ReleaseDate}）已下载：\n\n{manifest.Changelog}\n\n点「开始部署」即可安装。",
+                    "检查更新", MessageBoxButton.OK, MessageBoxImage.Information);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            LogError("检查更新失败: " + ex.Message);
+            if (!silent)
+                MessageBox.Show("检查更新失败：" + ex.Message, "检查更新", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
+        }
+    }
+
+    private async void OnLoaded_AutoCheck(object sender, RoutedEventArgs e) => await CheckAndDownloadUpdateAsync(true);
+
+    private async void btnCheckUpdate_Click(object sender, RoutedEventArgs e)
+    {
+        btnCheckUpdate.IsEnabled = false;
+        try { await CheckAndDownloadUpdateAsync(false); }
+        finally { btnCheckUpdate.IsEnabled = true; }
+    }
+
+    /// <summary>
+    /// 后台下载部署（--background-download）：同一时间只跑一个；有新版本则下载并静默部署到当前 PDPS 路径。
+    /// 结束时退出进程：已部署或无新版本为 0，失败为 1。
+    /// </summary>
+    internal async void StartBackgroundDownloadAndDeploy()
+    {
+        int exitCode = 1;
+        try
+        {
+            _bgUpdateMutex = new System.Threading.Mutex(true, "SolraFen_Online_BackgroundUpdate", out bool createdNew);
+            if (!createdNew)
+            {
+                // 已有实例在后台更新：本实例直接结束
+                exitCode = 0;
+                return;
+            }
+            var ready = await CheckAndDownloadUpdateAsync(true);
+            if (ready == true)
+            {
+                var filesDir = _pendingUpdateDir;
+                var result = await Task.Run(() => DoDeploy(filesDir));
+                if (result.Success) SetDeployedVersion(_pendingUpdateVersion!);
+                exitCode = result.Success ? 0 : 1;
+            }
+            else if (ready == false)
+                exitCode = 0;
+        }
+        catch (Exception ex) { LogError("后台更新失败: " + ex.Message); }
+        finally { Application.Current.Shutdown(exitCode); }
     }
 }

@@ -21,7 +21,7 @@ public partial class MainWindow
     /// layout_invalid, config_missing, layout_not_written); always logs details and
     /// writes the diag log.
     /// </summary>
-    private (bool ok, string? reason) DoDeploy(string filesDir)
+    private (bool Success, string? FailedFile) DoDeploy(string filesDir)
     {
         // Lookup failures for a name are swallowed, so a process that cannot be queried counts as
         // not running. The Process objects are only needed for the count and are disposed at once.
@@ -483,6 +483,32 @@ public partial class MainWindow
             Dispatcher.Invoke(() => System.Windows.MessageBox.Show("部署成功", "提示", MessageBoxButton.OK, System.Windows.MessageBoxImage.Information));
         return (true, null);
     }
+
+    /// <summary>界面提示文本（中文）；未知的键原样返回。</summary>
+    private static string GetLocalizedString(string key) => key switch
+    {
+        "msg_pdps_running_deploy" => "检测到 PDPS 正在运行（{0}）。\n\n运行中的 PDPS 可能占用插件文件，导致部署失败。\n建议先完全关闭 PDPS。\n\n仍要继续部署吗？",
+        "msg_pdps_running_title" => "PDPS 正在运行",
+        _ => key,
+    };
+
+    /// <summary>以主窗口为所有者弹出提示框，返回用户的选择。</summary>
+    private MessageBoxResult LocalizedMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage icon)
+        => MessageBox.Show(this, text, caption, buttons, icon);
+
+    /// <summary>DoDeploy 返回的失败原因 → 给用户看的一句话；null 表示用户在「PDPS 正在运行」提示中取消。</summary>
+    private static string GetDeployErrorMessage(string? reason) => reason switch
+    {
+        null => "已取消部署（PDPS 正在运行）。",
+        "pdps_running" => "PDPS 正在运行，请完全关闭 PDPS 后重试。",
+        "path_missing" => "PDPS 路径不存在或插件文件提取失败，请确认所选的 eMPower 文件夹。",
+        "permission" => "目标目录无写入权限，请右键以管理员身份运行本程序后重试。",
+        "file_in_use" => "插件文件正被其它进程占用（通常是 PDPS 仍在运行），请完全关闭 PDPS 后重试。",
+        "layout_invalid" => "无法获取插件的 Ribbon 布局。",
+        "config_missing" => "未找到 PDPS 布局配置（GeneralConfiguration），请先启动一次 PDPS 后重试。",
+        "layout_not_written" => "插件布局未能写入 PDPS 配置，请先启动一次 PDPS 后重新部署。",
+        _ => "未知错误（" + reason + "）。",
+    };
 
     private string? DoUninstall()
     {

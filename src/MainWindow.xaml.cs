@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using System.Management;
 using System.Security.Cryptography;
 using System.Text;
+using SolraFen.Licensing;
 
 
 namespace SolraFen
@@ -667,7 +668,7 @@ namespace SolraFen
         }
 
         // 账号区「切换微信号」：退出当前登录 → 立刻打开微信登录窗口，扫新码重新绑定
-        private async void btnSwitchAccount_Click(object sender, RoutedEventArgs e)
+        private async void SwitchAccountRelogin_Click(object sender, RoutedEventArgs e)
         {
             // Ignored while a login is running, so a second login window cannot be started from
             // here.

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
-namespace SolraFen
+namespace SolraFen.Licensing
 {
     /// <summary>
     /// 隐私政策（V1.0丨生效日期：2026年10月24日）：政策正文、单独同意窗口，

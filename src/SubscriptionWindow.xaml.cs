@@ -1666,10 +1666,10 @@ namespace SolraFen
                         {
                         }
 
-                        var newTime = newExp > 0 ? DateTimeOffset.FromUnixTimeSeconds(newExp).ToLocalTime() : DateTime.MinValue;
+                        var newTime = newExp > 0 ? DateTimeOffset.FromUnixTimeSeconds(newExp).ToLocalTime() : DateTimeOffset.MinValue;
                         // A missing previous expiry (MinValue) counts as extended. In that case
                         // the success mask is shown whatever the new expiry is.
-                        bool extended = newTime > _payExpiryBefore || _payExpiryBefore == DateTime.MinValue;
+                        bool extended = _payExpiryBefore == DateTime.MinValue || newTime > _payExpiryBefore;
                         if (extended)
                         {
                             ShowQrMask("✅", "支付成功", "订阅已到账");

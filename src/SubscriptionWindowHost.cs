@@ -7,7 +7,8 @@ namespace SolraFen
     {
         internal static SubscriptionWindow Create(string server, string machineCode, string sessionToken, string? initialTab = null)
         {
-            var win = new SubscriptionWindow(server, machineCode, sessionToken, initialTab)
+            SubscriptionWindow win = null!;
+            win = new SubscriptionWindow(server, machineCode, sessionToken, initialTab)
             {
                 LoginHandler = async () =>
                 {
