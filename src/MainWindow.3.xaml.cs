@@ -976,6 +976,7 @@ public partial class MainWindow : Window
                 exitCode = 0;
                 return;
             }
+            _machineCode ??= ComputeMachineCode();
             var ready = await CheckAndDownloadUpdateAsync(true);
             if (ready == true)
             {

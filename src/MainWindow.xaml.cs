@@ -271,7 +271,7 @@ namespace SolraFen
             try
             {
                 // Logout runs only when bound; an unbound machine has no session to end.
-                if (_isBound) await LogoutAccountAsync();
+                if (_isBound) { await LogoutAccountAsync(); ApplyBoundState(null); }
             }
             catch { }
             PrivacyPolicy.Revoke();
