@@ -301,8 +301,8 @@ namespace SolraFen
         {
             SetHint("正在刷新…", false);
             await LoadAsync();
-            // With no session or no rows, the hint set by LoadAsync is left in place.
-            if (HasSession && _rows.Count > 0) SetHint("已刷新。", false);
+            // With no session, no rows or a failed load, the hint set by LoadAsync is left in place.
+            if (HasSession && _rows.Count > 0 && txtHint.Text == "正在刷新…") SetHint("已刷新。", false);
         }
 
         private async void btnSubmit_Click(object sender, RoutedEventArgs e)

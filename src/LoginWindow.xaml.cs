@@ -559,8 +559,8 @@ namespace SolraFen
             }
 
             // At most 4 status requests, stopping as soon as _token is set. A request that throws
-            // or returns an unknown status waits 300 ms, so the worst case is about 4 × (10 s
-            // timeout + 0.3 s).
+            // or returns pending or an unknown status waits 300 ms, so the worst case is about
+            // 4 × (10 s timeout + 0.3 s).
             for (int i = 0; i < 4 && string.IsNullOrEmpty(_token); i++)
             {
                 try
@@ -578,7 +578,7 @@ namespace SolraFen
                                 break;
                             }
                         }
-                        else if (status == "expired" || status == "pending")
+                        else if (status == "expired")
                         {
                             break;      // 确定无结果
                         }

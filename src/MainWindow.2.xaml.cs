@@ -140,7 +140,7 @@ namespace SolraFen
                 bmp.EndInit();
                 // _avatarShownUrl is updated only on successful download, so a failed URL is tried
                 // again on the next call.
-                bmp.DownloadCompleted += (s, e) =>
+                EventHandler onDownloaded = (s, e) =>
                 {
                     if (!string.Equals(_avatarShownUrl, _avatarUrl, StringComparison.Ordinal)
                         && !string.IsNullOrWhiteSpace(_avatarUrl))
@@ -150,6 +150,7 @@ namespace SolraFen
                     brdLoginOk.Visibility = Visibility.Collapsed;
                     brdAccEmpty.Visibility = Visibility.Collapsed;
                 };
+                bmp.DownloadCompleted += onDownloaded;
                 bmp.DownloadFailed += (s, e) =>
                 {
                     brdAvatar.Visibility = Visibility.Collapsed;
@@ -161,6 +162,8 @@ namespace SolraFen
                     }
                 };
                 imgAccountAvatar.Source = bmp;
+                // An image already in the cache is loaded by EndInit and raises no download event.
+                if (!bmp.IsDownloading) onDownloaded(bmp, EventArgs.Empty);
             }
             catch
             {
@@ -398,10 +401,11 @@ namespace SolraFen
                     var err = doc.RootElement.TryGetProperty("error", out var eEl) ? eEl.GetString() : "";
                     if (err == "BAD_TOKEN")
                     {
-                        _sessionToken = null;
-                        // With a null token this deletes the session file. The UI is not refreshed
-                        // here.
+                        _sessionToken = null; _boundNickname = null;
+                        // With a null token this deletes the session file; the panel then shows
+                        // the logged-out state.
                         SaveWxSession();
+                        ApplyBoundState(null);
                     }
                     return;
                 }

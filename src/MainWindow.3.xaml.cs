@@ -192,12 +192,13 @@ public partial class MainWindow : Window
         if (result == MessageBoxResult.Cancel) return;
 
         string chooseLang;
-        // Yes keeps the detected language and No swaps it. Both buttons therefore reach a full
-        // replacement, and only Cancel leaves the files untouched.
+        // Yes applies the Chinese layout and No the English one, so the default button is the
+        // detected language. Both reach a full replacement, and only Cancel leaves the files
+        // untouched.
         if (result == MessageBoxResult.Yes)
-            chooseLang = detectedLang;
+            chooseLang = "Chinese";
         else
-            chooseLang = detectedLang == "Chinese" ? "English" : "Chinese";
+            chooseLang = "English";
 
         btnLayoutRepair.IsEnabled = false;
         btnDeploy.IsEnabled = false;

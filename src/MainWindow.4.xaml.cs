@@ -453,6 +453,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
+                notWritten++;
                 LogError($"{product}: {ex.GetType().Name}: {ex.Message}");
                 diag_log($"  ✗ 异常: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
             }
@@ -630,7 +631,7 @@ public partial class MainWindow
     /// <summary>
     /// 从 Ribbon 布局 XML 里移除所有 SolraFen 相关的 Category 元素。
     /// 用 <c>&lt;Category&gt;</c>…<c>&lt;/Category&gt;</c> 配对扫描，只在确认块内含
-    /// <c>SolraFen.KinematicsBuilder</c> 程序集名时才删，不会误删他人分类。
+    /// 部署时写入的程序集前缀（与 GetOrExtractLayout 相同）时才删，不会误删他人分类。
     /// </summary>
     private static string RemoveSolraFenCategories(string xml, out int removedCount)
     {
@@ -642,7 +643,7 @@ public partial class MainWindow
             if (end < 0) break;
             end += "</Category>".Length;
             string block = xml.Substring(start, end - start);
-            if (block.Contains("SolraFen.KinematicsBuilder"))
+            if (block.Contains("SolraFen.") || block.Contains("PdpsLayoutRecorder.") || block.Contains("rrtRobot."))
             {
                 // start is not advanced after a removal, because the text following the removed
                 // block now begins at start.

@@ -81,7 +81,7 @@ namespace SolraFen
                     if (line.TrimStart().StartsWith("<"))
                         sb.Append(targetIndent).Append(line).Append('\n');
                     else
-                        sb.AppendLine(line);
+                        sb.Append(line).Append('\n');
                     continue;
                 }
                 string lead = line.Substring(0, n);

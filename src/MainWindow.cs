@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             string e = env.TrimEnd('\\');
             if (seen.Contains(e)) result.Add(e);
         }
-        result.AddRange(versioned);
+        foreach (string v in versioned) if (!result.Contains(v)) result.Add(v);
         foreach (string o in others) if (!result.Contains(o)) result.Add(o);
         if (!string.IsNullOrWhiteSpace(env))
         {
@@ -467,11 +467,19 @@ public partial class MainWindow : Window
             for (int i = 0; i < n; i++)
             {
                 var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
-                if (child is System.Windows.Controls.Border bd) { bd.Background = SwapAccent(bd.Background, from, to); bd.BorderBrush = SwapAccent(bd.BorderBrush, from, to); }
-                if (child is System.Windows.Controls.Control ctl) { ctl.Background = SwapAccent(ctl.Background, from, to); ctl.Foreground = SwapAccent(ctl.Foreground, from, to); ctl.BorderBrush = SwapAccent(ctl.BorderBrush, from, to); }
-                if (child is System.Windows.Controls.TextBlock tb) { tb.Foreground = SwapAccent(tb.Foreground, from, to); foreach (var inline in tb.Inlines) { if (inline is System.Windows.Documents.Run r) r.Foreground = SwapAccent(r.Foreground, from, to); if (inline is System.Windows.Documents.Hyperlink h) h.Foreground = SwapAccent(h.Foreground, from, to); } }
-                if (child is System.Windows.Shapes.Shape shp) { shp.Fill = SwapAccent(shp.Fill, from, to); shp.Stroke = SwapAccent(shp.Stroke, from, to); }
+                if (child is System.Windows.Controls.Border bd) { Swap(bd, System.Windows.Controls.Border.BackgroundProperty); Swap(bd, System.Windows.Controls.Border.BorderBrushProperty); }
+                if (child is System.Windows.Controls.Control ctl) { Swap(ctl, System.Windows.Controls.Control.BackgroundProperty); Swap(ctl, System.Windows.Controls.Control.ForegroundProperty); Swap(ctl, System.Windows.Controls.Control.BorderBrushProperty); }
+                if (child is System.Windows.Controls.TextBlock tb) { Swap(tb, System.Windows.Controls.TextBlock.ForegroundProperty); foreach (var inline in tb.Inlines) { if (inline is System.Windows.Documents.Run r) Swap(r, System.Windows.Documents.TextElement.ForegroundProperty); if (inline is System.Windows.Documents.Hyperlink h) Swap(h, System.Windows.Documents.TextElement.ForegroundProperty); } }
+                if (child is System.Windows.Shapes.Shape shp) { Swap(shp, System.Windows.Shapes.Shape.FillProperty); Swap(shp, System.Windows.Shapes.Shape.StrokeProperty); }
                 RecolorAccents(child, from, to);
+            }
+
+            // 只写回确实换了色的画笔：原样写回会成为本地值，盖过样式触发器（悬停、禁用等）
+            void Swap(System.Windows.DependencyObject o, System.Windows.DependencyProperty p)
+            {
+                var b = (System.Windows.Media.Brush)o.GetValue(p);
+                var nb = SwapAccent(b, from, to);
+                if (!ReferenceEquals(nb, b)) o.SetValue(p, nb);
             }
         }
     private static System.Windows.Media.Brush SwapAccent(System.Windows.Media.Brush b, System.Windows.Media.Color from, System.Windows.Media.Color to)

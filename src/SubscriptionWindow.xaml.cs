@@ -1872,6 +1872,7 @@ namespace SolraFen
             try
             {
                 _debounce?.Stop();
+                _autoPrepay?.Stop();
             }
             catch
             {
