@@ -631,7 +631,7 @@ public partial class MainWindow
     /// <summary>
     /// 从 Ribbon 布局 XML 里移除所有 SolraFen 相关的 Category 元素。
     /// 用 <c>&lt;Category&gt;</c>…<c>&lt;/Category&gt;</c> 配对扫描，只在确认块内含
-    /// 部署时写入的程序集前缀（与 GetOrExtractLayout 相同）时才删，不会误删他人分类。
+    /// 部署时写入的程序集前缀（IsPluginCategory）时才删，不会误删他人分类。
     /// </summary>
     private static string RemoveSolraFenCategories(string xml, out int removedCount)
     {
@@ -643,7 +643,7 @@ public partial class MainWindow
             if (end < 0) break;
             end += "</Category>".Length;
             string block = xml.Substring(start, end - start);
-            if (block.Contains("SolraFen.") || block.Contains("PdpsLayoutRecorder.") || block.Contains("rrtRobot."))
+            if (IsPluginCategory(block))
             {
                 // start is not advanced after a removal, because the text following the removed
                 // block now begins at start.
@@ -665,6 +665,10 @@ public partial class MainWindow
         }
         return xml;
     }
+
+    /// <summary>部署写入、重新部署和卸载时清除的插件分类：块内含这三个程序集前缀之一。</summary>
+    private static bool IsPluginCategory(string block) =>
+        block.Contains("SolraFen.") || block.Contains("PdpsLayoutRecorder.") || block.Contains("rrtRobot.");
 
     /// <summary>
     /// 从布局源文件提取插件相关的 Category 块；取不到时使用内置默认布局。
@@ -691,7 +695,7 @@ public partial class MainWindow
                     string block = allText.Substring(lineStart, end - lineStart);
                     // Blocks naming any of these three assembly prefixes are kept; all other
                     // categories in the source are dropped.
-                    if (block.Contains("SolraFen.") || block.Contains("PdpsLayoutRecorder.") || block.Contains("rrtRobot."))
+                    if (IsPluginCategory(block))
                         sb.Append(block);
                     idx = end;
                 }
