@@ -233,10 +233,9 @@ namespace SolraFen
                 // Each 8-second cycle moves the blobs around a rectangle in four 2-second legs
                 // (right, down, left, up), with u running from 0 to 4. For example, at t = 3 s, u
                 // = 1.5, so x = 1 and y = 0.5: orange sits at (118, 15) and blue at (-110, 14).
-                const double T = 8.0;
                 const double Amp = 30;
-                double t = (DateTime.UtcNow - _blobStart).TotalSeconds % T;
-                double u = t / T * 4;
+                double t = (DateTime.UtcNow - _blobStart).TotalSeconds % BlobPeriodSeconds;
+                double u = t / BlobPeriodSeconds * 4;
                 double x, y;
                 if (u < 1) { x = u; y = 0; }
                 else if (u < 2) { x = 1; y = u - 1; }

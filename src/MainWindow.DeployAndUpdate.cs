@@ -460,7 +460,7 @@ public partial class MainWindow : Window
             else
             {
                 txtStatus.Foreground = new SolidColorBrush(Color.FromRgb(58, 90, 122));
-                statusDot.Fill = new SolidColorBrush(Color.FromRgb(0, 212, 204));
+                statusDot.Fill = new SolidColorBrush(ThemeBaseAccent);
             }
         });
     }

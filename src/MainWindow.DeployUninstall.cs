@@ -25,9 +25,8 @@ public partial class MainWindow
     {
         // Lookup failures for a name are swallowed, so a process that cannot be queried counts as
         // not running. The Process objects are only needed for the count and are disposed at once.
-        string[] pdpsProcessNames = { "PDProcess", "Tecnomatix", "eMServer", "Tune" };
         var runningPdps = new List<string>();
-        foreach (var name in pdpsProcessNames)
+        foreach (var name in BackgroundPdpsProcesses)
         {
             try
             {
@@ -448,7 +447,7 @@ public partial class MainWindow
                     patched++;
                     // The "+0;-#" format prints growth as "+123" and shrinkage as "-45". Zero uses
                     // the positive section and prints "+0".
-                    LogOk($"已更新: {product} (PD×{pdCount} PS×{psCount}, {result.Length - oldLength:+0;-#}字节)");
+                    LogOk($"已更新: {product} (PD×{pdCount} PS×{psCount}, {diff:+0;-#}字节)");
                 }
             }
             catch (Exception ex)

@@ -441,7 +441,7 @@ public partial class MainWindow : Window
 
             // —— 浅紫网格（Hex 图层 #A855F7，不透明度≈13%）——
             var dp = new GeometryDrawing(Brushes.Transparent,
-                new Pen(new SolidColorBrush(Color.FromArgb(0x22, 168, 85, 247)), 0.4),
+                new Pen(new SolidColorBrush(Color.FromArgb(0x22, AccentColor.R, AccentColor.G, AccentColor.B)), 0.4),
                 new RectangleGeometry(new Rect(0, 0, 28, 32)));
             var db = new DrawingBrush(dp) { TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 28, 32), ViewportUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, 28, 32), ViewboxUnits = BrushMappingMode.Absolute };
             db.Freeze(); hexLayer.Background = db;

@@ -37,7 +37,7 @@ namespace SolraFen
                     .Replace("{VER}", CurrentVersion)
                     .Replace("{APPNAME}", AppDisplayName)
                     .Replace("{EDITION}", EditionDisplay)
-                    .Replace("{PRIVACY_VER}", "1.0");   // 与 PrivacyPolicy.PolicyVersion 保持一致
+                    .Replace("{PRIVACY_VER}", PrivacyPolicy.PolicyVersion);
                 // The leftover check runs before the notices are appended, so braces inside
                 // third-party text cannot set the warning flag.
                 if (HasUnreplacedPlaceholder(eula))
