@@ -503,7 +503,7 @@ namespace SolraFen
         private string DescribeAccountSub(JsonElement pl)
         {
             var subStatus = pl.TryGetProperty("sub_status", out var ss) ? ss.GetString() : "";
-            var plan = pl.TryGetProperty("plan_name", out var wn) ? wn.GetString() : "";
+            var plan = pl.TryGetProperty("plan_name", out var pn) ? pn.GetString() : "";
             // A missing or non-integer expires_at becomes 0 and is treated as no subscription.
             long exp = pl.TryGetProperty("expires_at", out var xp) && xp.TryGetInt64(out var xv) ? xv : 0;
             _payExpiryText = BuildExpiryText(subStatus, plan, exp);

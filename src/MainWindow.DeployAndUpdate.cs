@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         var standardContent = File.ReadAllText(standardPath, System.Text.Encoding.UTF8);
         LogOk($"已加载标准布局: {standardXml} ({standardContent.Length:N0} 字符)");
 
-        var utf8NoBom = new System.Text.UTF8Encoding(true);
+        var utf8Bom = new System.Text.UTF8Encoding(true);
         // One timestamp is shared by every file in this run, so all backups from one repair carry
         // the same suffix.
         var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
                 LogGray("    备份: " + folderName + " → " + Path.GetFileName(backup));
 
                 // 全量替换为标准布局
-                File.WriteAllText(target, standardContent, utf8NoBom);
+                File.WriteAllText(target, standardContent, utf8Bom);
                 LogOk("已替换: " + folderName);
                 fixedCount++;
             }
@@ -682,9 +682,9 @@ public partial class MainWindow : Window
         if (String.IsNullOrEmpty(targetDir) || !Directory.Exists(targetDir)) return;
         try
         {
-            var utf8NoBom = new System.Text.UTF8Encoding(true);
-            File.WriteAllText(Path.Combine(targetDir, "THIRD-PARTY-NOTICES.txt"), ThirdPartyNoticesText, utf8NoBom);
-            File.WriteAllText(Path.Combine(targetDir, "PRIVACY-POLICY.txt"), Licensing.PrivacyPolicy.Text, utf8NoBom);
+            var utf8Bom = new System.Text.UTF8Encoding(true);
+            File.WriteAllText(Path.Combine(targetDir, "THIRD-PARTY-NOTICES.txt"), ThirdPartyNoticesText, utf8Bom);
+            File.WriteAllText(Path.Combine(targetDir, "PRIVACY-POLICY.txt"), Licensing.PrivacyPolicy.Text, utf8Bom);
             LogGray("  + THIRD-PARTY-NOTICES.txt / PRIVACY-POLICY.txt");
         }
         catch (Exception ex) { LogGray("  skip legal files: " + ex.Message); }

@@ -142,17 +142,17 @@ public partial class MainWindow : Window
         try
         {
             if (string.IsNullOrWhiteSpace(root)) return null;
-            string endSegment = root.TrimEnd('\\');
-            for (int i = 0; i < 4 && !string.IsNullOrEmpty(endSegment); i++)
+            string installRoot = root.TrimEnd('\\');
+            for (int i = 0; i < 4 && !string.IsNullOrEmpty(installRoot); i++)
             {
-                if (Directory.Exists(Path.Combine(endSegment, "eMPower", "DotNetCommands"))) break;
-                string? parent = Path.GetDirectoryName(endSegment);
-                if (string.IsNullOrEmpty(parent) || parent == endSegment) break;
-                endSegment = parent;
+                if (Directory.Exists(Path.Combine(installRoot, "eMPower", "DotNetCommands"))) break;
+                string? parent = Path.GetDirectoryName(installRoot);
+                if (string.IsNullOrEmpty(parent) || parent == installRoot) break;
+                installRoot = parent;
             }
             foreach (var sub in new[] { @"eMPower\DotNetCommands\test", @"eMPower\DotNetCommands\SolraFen.KinematicsBuilder" })
             {
-                string dll = Path.Combine(endSegment, sub, PluginDllName);
+                string dll = Path.Combine(installRoot, sub, PluginDllName);
                 if (!File.Exists(dll)) continue;
                 string? v = FileVersionInfo.GetVersionInfo(dll).ProductVersion;
                 if (!string.IsNullOrWhiteSpace(v)) return v.Trim();
@@ -181,13 +181,13 @@ public partial class MainWindow : Window
         {
             try
             {
-                string endSegment = root.TrimEnd('\\');
+                string installRoot = root.TrimEnd('\\');
                 foreach (string sub in new[] { @"eMPower\DotNetCommands\test", @"eMPower\DotNetCommands\SolraFen.KinematicsBuilder" })
                 {
-                    string dll = Path.Combine(endSegment, sub, PluginDllName);
+                    string dll = Path.Combine(installRoot, sub, PluginDllName);
                     if (HasSubscriptionUiMarker(dll)) return true;
                 }
-                string rootName = Path.GetFileName(endSegment);
+                string rootName = Path.GetFileName(installRoot);
                 if (rootName.StartsWith("Tecnomatix_", StringComparison.OrdinalIgnoreCase))
                 {
                     string ver = rootName.Substring("Tecnomatix_".Length);

@@ -768,7 +768,7 @@ namespace SolraFen
             {
                 c1 = System.Windows.Media.Color.FromRgb(0x11, 0x11, 0x11);
                 c2 = System.Windows.Media.Color.FromRgb(0x11, 0x11, 0x11);
-                var left_ = exp - DateTime.UtcNow;
+                var remaining = exp - DateTime.UtcNow;
                 big = "✅ 订阅有效";
                 // A "device" scope takes precedence. Otherwise the account note appears for the
                 // "user" scope or whenever a token is present.
@@ -777,13 +777,13 @@ namespace SolraFen
                     : (subScope == "user" || !string.IsNullOrEmpty(_sessionToken) ? " · 订阅跟随微信账号" : "");
                 // Remaining time is truncated: 2.9 days shows "2 天", and under one day it switches
                 // to whole hours.
-                sub = $"有效期至 {exp.ToLocalTime():yyyy-MM-dd} · 剩余 {(left_.TotalDays >= 1 ? ((int)left_.TotalDays) + " 天" : ((int)left_.TotalHours) + " 小时")}" + scopeNote;
+                sub = $"有效期至 {exp.ToLocalTime():yyyy-MM-dd} · 剩余 {(remaining.TotalDays >= 1 ? ((int)remaining.TotalDays) + " 天" : ((int)remaining.TotalHours) + " 小时")}" + scopeNote;
                 badge = string.IsNullOrWhiteSpace(planName) ? "已订阅" : planName;
                 left = "到期 " + exp.ToLocalTime().ToString("yyyy-MM-dd");
-                right = "剩余 " + (left_.TotalDays >= 1 ? ((int)left_.TotalDays) + " 天" : ((int)left_.TotalHours) + " 小时");
+                right = "剩余 " + (remaining.TotalDays >= 1 ? ((int)remaining.TotalDays) + " 天" : ((int)remaining.TotalHours) + " 小时");
                 // The bar fills as expiry approaches. 73 days left gives 1 − 73/365 = 0.8, and 365
                 // days or more gives an empty bar.
-                ratio = left_.TotalDays >= 365 ? 0 : (1 - (left_.TotalDays / 365.0));
+                ratio = remaining.TotalDays >= 365 ? 0 : (1 - (remaining.TotalDays / 365.0));
                 showBar = true;
             }
             else if (subStatus == "active")
@@ -982,7 +982,7 @@ namespace SolraFen
             }
 
             // This forces layout now, so that ScrollableWidth is up to date before
-            // txtArrowsRefresh decides whether the arrows are needed.
+            // RefreshArrows decides whether the arrows are needed.
             planPanel.UpdateLayout();
 
             var tabPlans = PlansForTab(tab);
@@ -1020,7 +1020,7 @@ namespace SolraFen
             }
 
             txtPlanHint.Text = tab == "free" ? "免费指令无需会员" : (tabPlans.Count > 0 ? "价格由服务端下发" : "暂无可在线购买的套餐");
-            txtArrowsRefresh();
+            RefreshArrows();
         }
 
         private void UpdateTabVisuals()
@@ -1173,7 +1173,7 @@ namespace SolraFen
                             continue;
                         }
 
-                        var tb = new System.Windows.Controls.Border
+                        var chip = new System.Windows.Controls.Border
                         {
                             CornerRadius = new CornerRadius(6),
                             Background = (Brush)FindResource("Cream"),
@@ -1186,7 +1186,7 @@ namespace SolraFen
                                 Foreground = (Brush)FindResource("Ink2"),
                             },
                         };
-                        freeList.Children.Add(tb);
+                        freeList.Children.Add(chip);
                     }
                 }
             }
@@ -1197,7 +1197,7 @@ namespace SolraFen
             }
         }
 
-        private void txtArrowsRefresh()
+        private void RefreshArrows()
         {
             try
             {
@@ -1521,11 +1521,11 @@ namespace SolraFen
                 var resp = await http.PostAsync(_server + "/api/v1/pay/prepay", content);
                 // The body is read before the status check so that DescribePrepayError can parse
                 // the server's error code out of a failed response.
-                string body1 = await resp.Content.ReadAsStringAsync();
+                string respBody = await resp.Content.ReadAsStringAsync();
 
                 if (!resp.IsSuccessStatusCode)
                 {
-                    string detail = DescribePrepayError((int)resp.StatusCode, body1);
+                    string detail = DescribePrepayError((int)resp.StatusCode, respBody);
                     ShowQrMask("⚠", "下单失败", detail);
                     SetNotice(NoticeKind.Err, "⛔", "下单失败：" + detail);
                     btnMain.Content = "重新生成二维码";
@@ -1533,7 +1533,7 @@ namespace SolraFen
                     return;
                 }
 
-                using (var doc = JsonDocument.Parse(body1))
+                using (var doc = JsonDocument.Parse(respBody))
                 {
                     _outTradeNo = doc.RootElement.TryGetProperty("out_trade_no", out var o) ? o.GetString() : null;
                     if (string.IsNullOrEmpty(_outTradeNo))
@@ -2044,37 +2044,37 @@ namespace SolraFen
             try
             {
                 var httpD = Http;
-                var bodyD = JsonSerializer.Serialize(new
+                var body = JsonSerializer.Serialize(new
                 {
                     token,
                     machine_code = _machine,
                     client_type = "online",
                     client_version = "",
                 });
-                var respD = await httpD.PostAsync(
+                var resp = await httpD.PostAsync(
                     _server + "/api/v1/device/bind",
-                    new StringContent(bodyD, Encoding.UTF8, "application/json"));
-                string payload = await respD.Content.ReadAsStringAsync();
-                if (!respD.IsSuccessStatusCode)
+                    new StringContent(body, Encoding.UTF8, "application/json"));
+                string payload = await resp.Content.ReadAsStringAsync();
+                if (!resp.IsSuccessStatusCode)
                 {
-                    SetNotice(NoticeKind.Err, "⛔", $"绑定本机失败（HTTP {(int)respD.StatusCode}）：{Truncate(payload, 120)}");
+                    SetNotice(NoticeKind.Err, "⛔", $"绑定本机失败（HTTP {(int)resp.StatusCode}）：{Truncate(payload, 120)}");
                     return false;
                 }
 
-                using (var docD = System.Text.Json.JsonDocument.Parse(payload))
+                using (var doc = System.Text.Json.JsonDocument.Parse(payload))
                 {
                     // Only an explicit "ok": false counts as a rejection. A 2xx response without
                     // "ok" is treated as bound.
-                    if (docD.RootElement.TryGetProperty("ok", out var okD) && okD.ValueKind == System.Text.Json.JsonValueKind.False)
+                    if (doc.RootElement.TryGetProperty("ok", out var okEl) && okEl.ValueKind == System.Text.Json.JsonValueKind.False)
                     {
                         string err = "";
                         string msg = "";
-                        if (docD.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String)
+                        if (doc.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String)
                         {
                             err = e.GetString() ?? "";
                         }
 
-                        if (docD.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
+                        if (doc.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String)
                         {
                             msg = m.GetString() ?? "";
                         }
