@@ -57,9 +57,8 @@ namespace SolraFen
 
             try
             {
-                string flavor = "normal";
                 // Failures to write this marker are ignored so startup always continues.
-                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "SolraFen_NET.flavor"), flavor);
+                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "SolraFen_NET.flavor"), "normal");
             }
             catch
             {

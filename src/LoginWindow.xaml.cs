@@ -167,7 +167,6 @@ namespace SolraFen
                     var best = dec.Frames[0];
                     foreach (var f in dec.Frames)
                         if (f.PixelWidth > best.PixelWidth) best = f;
-                    try { Icon = best; } catch { }
                     Icon = best;
                 }
             }

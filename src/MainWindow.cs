@@ -486,7 +486,7 @@ public partial class MainWindow : Window
         {
             if (b is not System.Windows.Media.SolidColorBrush s) return b;
             // 只替换 RGB 与 from 相同的画笔，其余维持不变
-            if (s is not System.Windows.Media.SolidColorBrush sb || sb.Color.R != from.R || sb.Color.G != from.G || sb.Color.B != from.B) return b;
+            if (s.Color.R != from.R || s.Color.G != from.G || s.Color.B != from.B) return b;
             var c = s.Color;
             return new System.Windows.Media.SolidColorBrush(c.A == from.A ? to : System.Windows.Media.Color.FromArgb(c.A, to.R, to.G, to.B));
         }

@@ -283,8 +283,6 @@ namespace SolraFen.Licensing
             w.ShowInTaskbar = false;
             w.Background = new SolidColorBrush(Color.FromRgb(0x0B, 0x12, 0x1A));
 
-            // The click handlers capture this variable to set the result and close the dialog.
-            Window win = w;
             Grid g = new Grid();
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -309,22 +307,22 @@ namespace SolraFen.Licensing
             };
             // Closing with the title-bar button leaves DialogResult null, which ShowDialog reports
             // as not true, so it counts the same as "不同意".
-            quit.Click += delegate { win.DialogResult = false; win.Close(); };
+            quit.Click += delegate { w.DialogResult = false; w.Close(); };
             Button accept = new Button
             {
                 Content = "同意并继续", Width = 140, Height = 32, Cursor = Cursors.Hand,
                 Foreground = Brushes.White, Background = new SolidColorBrush(Accent), BorderThickness = new Thickness(0)
             };
-            accept.Click += delegate { win.DialogResult = true; win.Close(); };
+            accept.Click += delegate { w.DialogResult = true; w.Close(); };
             bar.Children.Add(quit);
             bar.Children.Add(accept);
             Grid.SetRow(bar, 1);
             g.Children.Add(bar);
 
-            win.Content = g;
+            w.Content = g;
             // ShowDialog returns bool?, so the comparison with true turns null (closed without
             // choosing) into a refusal.
-            bool ok = win.ShowDialog() == true;
+            bool ok = w.ShowDialog() == true;
             // The record is written only after explicit acceptance. The return value reflects the
             // click, not whether the write succeeded.
             if (ok) WriteConsent();
@@ -346,7 +344,6 @@ namespace SolraFen.Licensing
             w.ShowInTaskbar = false;
             w.Background = new SolidColorBrush(Color.FromRgb(0x0B, 0x12, 0x1A));
 
-            Window win = w;
             Grid g = new Grid();
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -372,12 +369,12 @@ namespace SolraFen.Licensing
             };
             // No DialogResult is set because the caller ignores the outcome. Closing by any means
             // only dismisses the view.
-            ok.Click += delegate { win.Close(); };
+            ok.Click += delegate { w.Close(); };
             Grid.SetRow(ok, 1);
             g.Children.Add(ok);
 
-            win.Content = g;
-            win.ShowDialog();
+            w.Content = g;
+            w.ShowDialog();
         }
 
         /// <summary>

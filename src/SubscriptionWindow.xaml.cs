@@ -445,8 +445,7 @@ namespace SolraFen
             root.Visibility = Visibility.Hidden;
             try
             {
-                var http = Http;
-                var list = await FetchPlansAsync(http);
+                var list = await FetchPlansAsync(Http);
                 // An empty list also counts as failure here. FetchPlansAsync drops every plan that
                 // lacks an id or name, or has a non-positive days or price.
                 if (list is null || list.Count == 0)
@@ -467,7 +466,7 @@ namespace SolraFen
 
                 // The status fetch runs only after the root is visible. Its failures are handled
                 // inside it and never reach ShowFatal.
-                await RefreshDeviceAsync(http);
+                await RefreshDeviceAsync(Http);
             }
             catch (Exception ex)
             {
@@ -1511,14 +1510,13 @@ namespace SolraFen
 
             try
             {
-                var http = Http;
                 // session_token is left out of the body entirely when the user is not logged in,
                 // rather than sent empty.
                 object body = string.IsNullOrEmpty(_sessionToken)
                     ? new { machine_code = _machine, plan_id = plan.Id }
                     : new { machine_code = _machine, plan_id = plan.Id, session_token = _sessionToken };
                 var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-                var resp = await http.PostAsync(_server + "/api/v1/pay/prepay", content);
+                var resp = await Http.PostAsync(_server + "/api/v1/pay/prepay", content);
                 // The body is read before the status check so that DescribePrepayError can parse
                 // the server's error code out of a failed response.
                 string respBody = await resp.Content.ReadAsStringAsync();
@@ -1546,7 +1544,7 @@ namespace SolraFen
 
                     // The tick count makes each QR URL unique, so a cached image of an earlier
                     // order is not reused.
-                    var pngBytes = await http.GetByteArrayAsync(_server + "/api/v1/pay/qr?out_trade_no=" + Uri.EscapeDataString(_outTradeNo) + "&t=" + DateTime.Now.Ticks);
+                    var pngBytes = await Http.GetByteArrayAsync(_server + "/api/v1/pay/qr?out_trade_no=" + Uri.EscapeDataString(_outTradeNo) + "&t=" + DateTime.Now.Ticks);
                     var bi = new BitmapImage();
                     using (var ms = new MemoryStream(pngBytes))
                     {
@@ -1624,8 +1622,7 @@ namespace SolraFen
 
             try
             {
-                var http = Http;
-                var resp = await http.GetStringAsync(_server + "/api/v1/pay/status?out_trade_no=" + Uri.EscapeDataString(_outTradeNo));
+                var resp = await Http.GetStringAsync(_server + "/api/v1/pay/status?out_trade_no=" + Uri.EscapeDataString(_outTradeNo));
                 string status;
                 using (var doc = JsonDocument.Parse(resp))
                 {
@@ -1649,12 +1646,12 @@ namespace SolraFen
                         // The timer is already stopped at this point, so RenderStatus inside this
                         // refresh may relabel btnMain. The lines below then set the post-payment
                         // label.
-                        await RefreshDeviceAsync(http);
+                        await RefreshDeviceAsync(Http);
 
                         long newExp = 0;
                         try
                         {
-                            var sResp = await http.GetStringAsync(_server + "/api/v1/device/status?machine_code=" + Uri.EscapeDataString(_machine));
+                            var sResp = await Http.GetStringAsync(_server + "/api/v1/device/status?machine_code=" + Uri.EscapeDataString(_machine));
                             using var sDoc = JsonDocument.Parse(sResp);
                             if (sDoc.RootElement.TryGetProperty("payload", out var pl)
                                 && pl.TryGetProperty("expires_at", out var ex))
@@ -2043,7 +2040,6 @@ namespace SolraFen
         {
             try
             {
-                var httpD = Http;
                 var body = JsonSerializer.Serialize(new
                 {
                     token,
@@ -2051,7 +2047,7 @@ namespace SolraFen
                     client_type = "online",
                     client_version = "",
                 });
-                var resp = await httpD.PostAsync(
+                var resp = await Http.PostAsync(
                     _server + "/api/v1/device/bind",
                     new StringContent(body, Encoding.UTF8, "application/json"));
                 string payload = await resp.Content.ReadAsStringAsync();
@@ -2230,10 +2226,9 @@ namespace SolraFen
 
         private void btnBrowser_Click(object sender, RoutedEventArgs e)
         {
-            var server = _server;
             try
             {
-                Process.Start(new ProcessStartInfo(server) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(_server) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -2275,8 +2270,7 @@ namespace SolraFen
         {
             try
             {
-                var http = Http;
-                await RefreshDeviceAsync(http);
+                await RefreshDeviceAsync(Http);
                 SetNotice(NoticeKind.Ok, "✅", "状态已刷新。");
             }
             catch (Exception ex)
